@@ -61,12 +61,13 @@ namespace Tests
 		}
 
 		[Fact]
-		public void UploadSendsTheHexFileThenTheKeyedSCFLinesAndCloses()
+		public void UploadSendsTheHexFileRetryingAShortReplyThenTheKeyedSCFLinesAndCloses()
 		{
 			using (TestUnit unit = new TestUnit(1))
 			{
 				FormUploadSlot.devID = 1;
-				string[] hex = WriteHexFile("T1", 3, -1);
+				string[] hex = WriteHexFile("T1", 4, -1);
+				unit.ShortTo = "3H" + hex[3].Substring(1);
 				Label oldFW = null;
 				Label newFW = null;
 				Form slot = Press("bUploadSlot", 3, "T1", 60, form =>
@@ -75,9 +76,9 @@ namespace Tests
 					newFW = (Label)form.Controls["lNewFW"];
 				});
 				Assert.True(slot.IsDisposed);
-				Assert.Equal(new[] { "3S", "0AUM1", "3SBMB", "3RFV1", "3SRS1" }.Concat(hex.Take(4).Select(l => "3H" + l.Substring(1))).Concat(new[] { "3M", "3M", "3S", "3S", "0AUM0", "3RFV1", "3RFV1", "3SCF1CEUAAC", "3SCF2CEUAAC" }), unit.Commands);
+				Assert.Equal(new[] { "3S", "0AUM1", "3SBMB", "3RFV1", "3SRS1" }.Concat(new[] { 0, 1, 2, 3, 3, 4 }.Select(i => "3H" + hex[i].Substring(1))).Concat(new[] { "3M", "3M", "3S", "3S", "0AUM0", "3RFV1", "3RFV1", "3SCF1CEUAAC", "3SCF2CEUAAC" }), unit.Commands);
 				Assert.Equal("0000", oldFW.Text);
-				Assert.Equal("000C", newFW.Text);
+				Assert.Equal("0010", newFW.Text);
 				Assert.Empty(dialogs);
 			}
 		}
@@ -88,7 +89,7 @@ namespace Tests
 			using (TestUnit unit = new TestUnit(1))
 			{
 				FormUploadSlot.devID = 1;
-				string[] hex = WriteHexFile("T2", 20, 3);
+				string[] hex = WriteHexFile("T2", 5, 3);
 				Form slot = Press("bUploadSlot", 3, "T2", 90);
 				Assert.True(slot.IsDisposed);
 				Assert.Equal(Enumerable.Repeat("3H" + hex[3].Substring(1), 17).Concat(new[] { "0AUM0" }), unit.Commands.Skip(8));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using DorreZo;
 using HID_Test_Application;
 using Xunit;
@@ -10,7 +11,9 @@ namespace Tests
 {
 	/// <summary>
 	/// A unit of the test's own, plugged in beside the default one: it records each command and
-	/// answers the first Faults of them with an empty report or a reply whose CRC-8 is wrong.
+	/// answers the first Faults of them with an empty report or a reply whose CRC-8 is wrong,
+	/// the command ShortTo with its first two characters alone, and when Late, the next one's
+	/// reply in two reports, 300 and 600 ms late.
 	/// </summary>
 	public class TestUnit : MtcUnit, IDisposable
 	{
@@ -20,6 +23,10 @@ namespace Tests
 
 		public bool EmptyReport;
 
+		public string ShortTo;
+
+		public bool Late;
+
 		public TestUnit(int ID) : base(1003, 8227 + ID)
 		{
 			Attached.Add(this);
@@ -28,7 +35,20 @@ namespace Tests
 		protected override void Command(string command, bool crcOK)
 		{
 			Commands.Add(command);
-			if (Faults-- <= 0)
+			if (command == ShortTo)
+			{
+				ShortTo = null;
+				Reply(command.Remove(2));
+			}
+			else if (Late)
+			{
+				Late = false;
+				string reply = command.Remove(4) + "0" + Revision;
+				reply += Crc8(reply);
+				Task.Delay(300).ContinueWith(t => Send(reply.Remove(7) + "#"));
+				Task.Delay(600).ContinueWith(t => Send(reply.Substring(7)));
+			}
+			else if (Faults-- <= 0)
 			{
 				base.Command(command, crcOK);
 			}
@@ -64,7 +84,10 @@ namespace Tests
 				Assert.Equal("1RFV00000", mtc.ReadSync());
 				mtc.WriteOnly("1H0400000001020304F2");
 				Assert.Equal("1H040000A", mtc.ReadSync());
-				Assert.Equal(new[] { "1RFV1", "1H0400000001020304F2" }, unit.Commands);
+				unit.Late = true;
+				mtc.WriteOnly("1RFV1");
+				Assert.Equal("1RFV0000A", mtc.ReadSync());
+				Assert.Equal(new[] { "1RFV1", "1H0400000001020304F2", "1RFV1" }, unit.Commands);
 			}
 		}
 
@@ -74,13 +97,16 @@ namespace Tests
 			Assert.Equal("ErrD1llCalc", Reply(new GlobCom(), 7));
 			using (TestUnit unit = new TestUnit(2) { Faults = 1 })
 			{
-				Assert.Equal("2RFV00000", Reply(new GlobCom(), 2));
+				GlobCom mtc = new GlobCom();
+				Assert.Equal("2RFV00000", Reply(mtc, 2));
+				unit.Faults = 1;
+				Assert.Equal("2RFV00000", Reply(mtc, 2));
 				unit.Faults = 2;
 				Assert.Equal("ErrD1llCRC", Reply(new GlobCom(), 2));
 				unit.EmptyReport = true;
 				unit.Faults = 2;
 				Assert.Equal("ErrD1llNoreply", Reply(new GlobCom(), 2));
-				Assert.Equal(6, unit.Commands.Count);
+				Assert.Equal(8, unit.Commands.Count);
 			}
 		}
 

@@ -44,6 +44,7 @@ namespace DorreZo
 		byte crc;
 		bool bResend = false;
 		string localMSG;
+		int readsPending;
 		
 		
 		public GlobCom()
@@ -106,6 +107,7 @@ namespace DorreZo
 			int ttProductID = 8227 + ID ;
 		int numberInputBuffers = 32;
 			localDeviceID = ID;
+			_MyDeviceDetected = false;
 			
 			FileIOApiDeclarations.SECURITY_ATTRIBUTES securityAttributes;
 			securityAttributes = new FileIOApiDeclarations.SECURITY_ATTRIBUTES();
@@ -355,6 +357,7 @@ namespace DorreZo
 					
 				}
 			}
+			System.Threading.Interlocked.Decrement(ref readsPending);
 		}
 		
 		
@@ -386,6 +389,7 @@ namespace DorreZo
 				byte[] readBuffer1 = new Byte[TTHID.Capabilities.InputReportByteLength];
 				ReadInputReportDelegate newTerminalCallback = new ReadInputReportDelegate(new Hid.InputReport().Read);
 				
+				System.Threading.Interlocked.Increment(ref readsPending);
 				newTerminalCallback.BeginInvoke(_ReadHandle,
 				_HIDHandle,
 				_WriteHandle,
@@ -459,8 +463,8 @@ namespace DorreZo
 		
 		/// <summary>
 		/// Blocks until the reply completes or the poll limit passes. On a failure the last message
-		/// is resent once through recursion. bResend records that a resend was already made, so a
-		/// second failure returns an error string instead.
+		/// is resent once through recursion. bResend records that a resend was already made for this
+		/// message, so a second failure returns an error string instead.
 		/// </summary>
 		public string ReadSync()
 		{
@@ -475,6 +479,7 @@ namespace DorreZo
 			
 			
 			
+			System.Threading.Interlocked.Increment(ref readsPending);
 			newTerminalCallback.BeginInvoke(_ReadHandle, //The handle to a file,
 			_HIDHandle,
 			_WriteHandle,
@@ -484,7 +489,8 @@ namespace DorreZo
 			
 			
 			// finish counts 5 ms sleeps. Once it passes 101, about 510 ms, the wait ends even
-			// without a reply.
+			// without a reply, but only once the reads still pending have ended, so that none
+			// writes into the next call's reply.
 			while (!(griechished))
 			{
 				System.Threading.Thread.Sleep(5);
@@ -495,6 +501,8 @@ namespace DorreZo
 
 				}
 			}
+			while (readsPending > 0)
+				System.Threading.Thread.Sleep(5);
 			
 			griechished = false;
 			finish = 0;
@@ -551,6 +559,7 @@ namespace DorreZo
 			{
 				// For example, "ABCk" followed by four NULs becomes "ABCk####", then "ABCk", and
 				// dropping the checksum leaves "ABC".
+				bResend = false;
 				string result1 = wholeReply.Replace('\0','#');
 				result1 = result1.TrimEnd('#');
 				return result1.Remove(result1.Length - 1);

@@ -148,6 +148,7 @@ namespace MTCFlashUpload
 						batchFileLinesOrig[num] += text.TrimStart(':');
 						num++;
 					}
+					streamReader.Close();
 
 					batchFileLinesOrig[num] += "x";
 					batchFileLinesOrig[num++] += "M";
@@ -213,8 +214,8 @@ namespace MTCFlashUpload
 		private void timerProgress_Tick(object sender, EventArgs e)
 		{
 			WartezeitZaehler++;
-			// This is a safety limit: after Maximum+1 ticks the form closes, even if retries have
-			// kept batchFileLine from reaching the end.
+			// After Maximum+1 ticks that were not retries, that is once every line is sent, the
+			// form closes.
 			if (WartezeitZaehler >= progressBar1.Maximum + 1)
 			{
 				timerProgress.Enabled = false;
@@ -259,15 +260,15 @@ namespace MTCFlashUpload
 			char[] array = strtmp.ToCharArray();
 			if (batchFileLine == 2)
 			{
-				lOldFW.Text = strtmp.Remove(0, 5);
+				lOldFW.Text = strtmp.Remove(0, Math.Min(5, strtmp.Length));
 			}
 			if (batchFileLine == nrOfBatchFileLines - 1)
 			{
-				lNewFW.Text = strtmp.Remove(0, 5);
+				lNewFW.Text = strtmp.Remove(0, Math.Min(5, strtmp.Length));
 			}
-			// Character 4 of the reply is the status, and '0' means OK. A reply shorter than 5
-			// characters throws here. Only data lines between index 8 and end-11 are checked.
-			if (array[4] != '0' && batchFileLine > 7 && batchFileLine < nrOfBatchFileLines - 10)
+			// Character 4 of the reply is the status, and '0' means OK; a reply shorter than 5
+			// characters is an error too. Only data lines between index 8 and end-11 are checked.
+			if ((array.Length < 5 || array[4] != '0') && batchFileLine > 7 && batchFileLine < nrOfBatchFileLines - 10)
 			{
 				pft.a = 'e';
 				timerProgress.Enabled = false;
@@ -285,17 +286,17 @@ namespace MTCFlashUpload
 					Dispose();
 					return;
 				}
-				// This cancels the increment at 362 so the same line is sent again on the next
-				// tick.
+				// These cancel this tick's increments, so the same line is sent again on the next
+				// tick and the retry counts neither toward the tick limit nor the bar.
 				batchFileLine--;
+				WartezeitZaehler--;
+				progressBar1.Value--;
 				Go.FindTheUniversalControl(devID);
 				timerProgress.Interval = 2000;
 				Thread.Sleep(200);
 				Go.FindTheUniversalControl(devID);
 				timerProgress.Enabled = true;
 			}
-			// The bar's Value also increments on retried lines, so it can exceed Maximum and
-			// throw.
 			batchFileLine++;
 			progressBar1.Value++;
 			minutestogo = (nrOfBatchFileLines - batchFileLine) * 4 / 500;
