@@ -6,7 +6,7 @@ namespace MTCFlashUpload
 	internal static class Program
 	{
 		/// <summary>
-		/// Der Haupteinstiegspunkt f√ºr die Anwendung.
+		/// Der Haupteinstiegspunkt für die Anwendung.
 		/// </summary>
 		[STAThread]
 		private static void Main()
