@@ -37,7 +37,7 @@ namespace DorreZo
 		ref Boolean success);
 		
 		string wholeReply;
-		bool griechished;
+		bool replyFinished;
 		byte finish;
 		int localDeviceID;
 		public string puStrResult;
@@ -63,7 +63,7 @@ namespace DorreZo
 		{
 			FindTheUniversalControl(localDeviceID);
 			timerTimeout.Enabled = false;
-			griechished = true;
+			replyFinished = true;
 			timerTimeout.Interval = 5000;
 			if(bResend == true){
 				bResend = false;
@@ -325,7 +325,7 @@ namespace DorreZo
 					{
 						wholeReply += hex;
 						timerTimeout.Enabled = false;
-						griechished = true;
+						replyFinished = true;
 						finish --;
 						
 					}
@@ -401,10 +401,10 @@ namespace DorreZo
 			else
 			{
 				// The final report is appended whole, with its checksum and padding. Setting
-				// griechished ends the wait loop in ReadSync.
+				// replyFinished ends the wait loop in ReadSync.
 				wholeReply += recData;
 				timerTimeout.Enabled = false;
-				griechished = true;
+				replyFinished = true;
 				finish = 10;
 			}
 			
@@ -473,7 +473,7 @@ namespace DorreZo
 			bool success1 = false;
 			byte[] readBuffer1 = new Byte[TTHID.Capabilities.InputReportByteLength];
 			
-			griechished = false;
+			replyFinished = false;
 			finish = 0;
 			ReadInputReportDelegate newTerminalCallback = new ReadInputReportDelegate(new Hid.InputReport().Read);
 			
@@ -491,20 +491,20 @@ namespace DorreZo
 			// finish counts 5 ms sleeps. Once it passes 101, about 510 ms, the wait ends even
 			// without a reply, but only once the reads still pending have ended, so that none
 			// writes into the next call's reply.
-			while (!(griechished))
+			while (!(replyFinished))
 			{
 				System.Threading.Thread.Sleep(5);
 				finish++;
 				if(finish > 101)
 				{
-					griechished = true;
+					replyFinished = true;
 
 				}
 			}
 			while (readsPending > 0)
 				System.Threading.Thread.Sleep(5);
 			
-			griechished = false;
+			replyFinished = false;
 			finish = 0;
 			// Eight NULs mean the report came back empty, so the queue is flushed and the message
 			// resent.
