@@ -198,10 +198,10 @@ namespace DorreZo
 		{
 			// Kept so a timeout or bad reply can resend the same message.
 			localMSG = msg;
-			char[]  SecondReport = new char[128];
+			char[]  SendChars = new char[128];
 			char[]  CharArray = new char[128];
 			CharArray = msg.ToCharArray();
-			byte[] TestArray = new byte[9];
+			byte[] ReportBytes = new byte[9];
 			// The checksum covers the uppercased characters except '#', the report continuation
 			// mark.
 			crc = 161;
@@ -211,37 +211,37 @@ namespace DorreZo
 				// 'A' (65).
 				if((CharArray[i] > 96) && (CharArray[i] != '#' ))
 				{
-					SecondReport[i] = (char)(CharArray[i] -32);
+					SendChars[i] = (char)(CharArray[i] -32);
 				}
 				else
 				{
-					SecondReport[i] = (char)CharArray[i];
+					SendChars[i] = (char)CharArray[i];
 				}
-				if (SecondReport[i] != '#')
-				crc8((byte)SecondReport[i]);
+				if (SendChars[i] != '#')
+				crc8((byte)SendChars[i]);
 			}
 			// A checksum equal to '#' or 0 would look like a continuation mark or padding, so 119
 			// is sent in its place.
 			if(crc == '#' || crc == 0)
-				SecondReport[msg.Length] = (char)119;
+				SendChars[msg.Length] = (char)119;
 			else
-				SecondReport[msg.Length] = (char)crc;
-			int charRead = (int)(msg.Length + 1);
+				SendChars[msg.Length] = (char)crc;
+			int charsToSend = (int)(msg.Length + 1);
 			
 			
 			
-			if (charRead < 2)
-				TestArray[0] = 0;   //for the NET framework, the actually report is the second
+			if (charsToSend < 2)
+				ReportBytes[0] = 0;   //for the NET framework, the actually report is the second
 			// One report carries eight payload bytes, so up to seven characters plus the checksum
 			// fit in a single write.
-			if (charRead <= 8)
+			if (charsToSend <= 8)
 			{
-				for (int i = 0; i < charRead; i++)
+				for (int i = 0; i < charsToSend; i++)
 				{
-					TestArray[i + 1] = (byte)SecondReport[i];
+					ReportBytes[i + 1] = (byte)SendChars[i];
 				}
 				Hid.OutputReport outputReport = new Hid.OutputReport ();
-				outputReport.Write (TestArray, _WriteHandle);
+				outputReport.Write (ReportBytes, _WriteHandle);
 			}
 			else
 			{
@@ -249,37 +249,37 @@ namespace DorreZo
 				// report but the last. For example, ten characters plus the checksum make 11 bytes
 				// and count is 1. That gives two reports: bytes 0-6 followed by '#', then bytes
 				// 7-10 padded with zeros and ending in 0.
-				int count = ((int)(charRead - 1)) / 7;
+				int count = ((int)(charsToSend - 1)) / 7;
 				for(int i = 0; i < count + 1; i++)
 				{
 					for(int j = 0; j < 7; j ++)
 					{
-						if(j + i*7 < charRead)
+						if(j + i*7 < charsToSend)
 						{
-							TestArray[j + 1] = (byte)SecondReport[j + i * 7];
+							ReportBytes[j + 1] = (byte)SendChars[j + i * 7];
 						}
 						else{
-							TestArray[j + 1] =  0;
+							ReportBytes[j + 1] =  0;
 						}
 						
 					}
 					
 					if(i != count )
 					{
-						TestArray[8] = (byte)'#';
-					}else if((count + 1) * 7 + 1  == charRead)
+						ReportBytes[8] = (byte)'#';
+					}else if((count + 1) * 7 + 1  == charsToSend)
 					{
-						TestArray[8] = (byte)SecondReport[charRead - 1];
-						if(TestArray[8] > 96)
-							TestArray[8] -= 32;
+						ReportBytes[8] = (byte)SendChars[charsToSend - 1];
+						if(ReportBytes[8] > 96)
+							ReportBytes[8] -= 32;
 					}
 					else
 					{
-						TestArray[8] = 0;
+						ReportBytes[8] = 0;
 					}
 					
 					Hid.OutputReport outputReport = new Hid.OutputReport ();
-					outputReport.Write (TestArray, _WriteHandle);
+					outputReport.Write (ReportBytes, _WriteHandle);
 					
 				}
 			}
@@ -439,23 +439,23 @@ namespace DorreZo
 			char[] CharDelLetter = new char[1] {'0'};
 			CharDelLetter[0] = (char)Letter[0];
 			// Letter[0] is 0, so this strips trailing NUL padding.
-			string Temp1 =Reply.TrimEnd(CharDelLetter);
-			char[] Temp2 = Temp1.ToCharArray();
+			string TrimmedReply =Reply.TrimEnd(CharDelLetter);
+			char[] ReplyChars = TrimmedReply.ToCharArray();
 			// Replies starting with '7', such as the timeout text set by timerTimeout_Tick, are
 			// accepted without a checksum. An empty reply throws here, which ReadSync catches and
 			// resends.
-			if (Temp2[0] == '7')
+			if (ReplyChars[0] == '7')
 				return true;
 			
 			crc = 161;
 			// Every character but the last is checksummed, skipping NULs, and the last character
 			// is the expected value.
-			for(int i = 0; i < (Temp1.Length - 1); i++)
+			for(int i = 0; i < (TrimmedReply.Length - 1); i++)
 			{
-				if((byte)Temp2[i]  != 0)
-					crc8((byte)Temp2[i]);
+				if((byte)ReplyChars[i]  != 0)
+					crc8((byte)ReplyChars[i]);
 			}
-			if(crc == Temp2[Temp1.Length - 1] ||crc == '#' || crc == 255 || crc == 0)
+			if(crc == ReplyChars[TrimmedReply.Length - 1] ||crc == '#' || crc == 255 || crc == 0)
 				return true;
 			
 			return false;
