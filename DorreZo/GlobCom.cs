@@ -100,7 +100,6 @@ namespace DorreZo
 		{
 			Guid DeviceGuid = new Guid();
 			HidApiDeclarations.HidD_GetHidGuid(ref DeviceGuid);
-			string guidString = DeviceGuid.ToString();
 			string[] PathStringArray = new string[128];
 			int deviceAvailable = 0;
 			int ttVendorID = 1003;
@@ -199,8 +198,7 @@ namespace DorreZo
 			// Kept so a timeout or bad reply can resend the same message.
 			localMSG = msg;
 			char[]  SendChars = new char[128];
-			char[]  CharArray = new char[128];
-			CharArray = msg.ToCharArray();
+			char[]  CharArray = msg.ToCharArray();
 			byte[] ReportBytes = new byte[9];
 			// The checksum covers the uppercased characters except '#', the report continuation
 			// mark.
@@ -215,7 +213,7 @@ namespace DorreZo
 				}
 				else
 				{
-					SendChars[i] = (char)CharArray[i];
+					SendChars[i] = CharArray[i];
 				}
 				if (SendChars[i] != '#')
 				crc8((byte)SendChars[i]);
@@ -226,7 +224,7 @@ namespace DorreZo
 				SendChars[msg.Length] = (char)119;
 			else
 				SendChars[msg.Length] = (char)crc;
-			int charsToSend = (int)(msg.Length + 1);
+			int charsToSend = msg.Length + 1;
 			
 			
 			
@@ -249,7 +247,7 @@ namespace DorreZo
 				// report but the last. For example, ten characters plus the checksum make 11 bytes
 				// and count is 1. That gives two reports: bytes 0-6 followed by '#', then bytes
 				// 7-10 padded with zeros and ending in 0.
-				int count = ((int)(charsToSend - 1)) / 7;
+				int count = (charsToSend - 1) / 7;
 				for(int i = 0; i < count + 1; i++)
 				{
 					for(int j = 0; j < 7; j ++)
@@ -364,10 +362,8 @@ namespace DorreZo
 		
 		private void WriteWhenFinishedToGlobStringTask(string recData)
 		{
-			object[] data = new object[] { recData};
 			// Called directly, so the handling runs on the thread that completed the read.
-			MarshalToString WTGS = new MarshalToString(WriteToGlobString);
-			WTGS(recData);
+			WriteToGlobString(recData);
 		}
 		
 		private void WriteToGlobString(string recData)
@@ -435,11 +431,8 @@ namespace DorreZo
 		
 		private bool CheckCRC( string Reply)
 		{
-			byte[] Letter = new byte[1];
-			char[] CharDelLetter = new char[1] {'0'};
-			CharDelLetter[0] = (char)Letter[0];
-			// Letter[0] is 0, so this strips trailing NUL padding.
-			string TrimmedReply =Reply.TrimEnd(CharDelLetter);
+			// Strips the trailing NUL padding.
+			string TrimmedReply =Reply.TrimEnd('\0');
 			char[] ReplyChars = TrimmedReply.ToCharArray();
 			// Replies starting with '7', such as the timeout text set by timerTimeout_Tick, are
 			// accepted without a checksum. An empty reply throws here, which ReadSync catches and
@@ -452,7 +445,7 @@ namespace DorreZo
 			// is the expected value.
 			for(int i = 0; i < (TrimmedReply.Length - 1); i++)
 			{
-				if((byte)ReplyChars[i]  != 0)
+				if(ReplyChars[i]  != 0)
 					crc8((byte)ReplyChars[i]);
 			}
 			if(crc == ReplyChars[TrimmedReply.Length - 1] ||crc == '#' || crc == 255 || crc == 0)
@@ -468,7 +461,6 @@ namespace DorreZo
 		/// </summary>
 		public string ReadSync()
 		{
-			char[] ReadBuf  = new char[8];
 			wholeReply = "";
 			bool success1 = false;
 			byte[] readBuffer1 = new Byte[TTHID.Capabilities.InputReportByteLength];

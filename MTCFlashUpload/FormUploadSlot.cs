@@ -104,7 +104,7 @@ namespace MTCFlashUpload
 			try
 			{
 				openFlashFileDialog.FileName = "Slot_XYZ_CRC.hex";
-				openFlashFileDialog.FileName = openFlashFileDialog.FileName.Replace("XYZ", FWV.ToString());
+				openFlashFileDialog.FileName = openFlashFileDialog.FileName.Replace("XYZ", FWV);
 				openFlashFileDialog.DefaultExt = "hex";
 				StreamReader streamReader = null;
 				string text = null;
