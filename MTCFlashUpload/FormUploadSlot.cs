@@ -223,7 +223,7 @@ namespace MTCFlashUpload
 				return;
 			}
 			// The 2000 ms at index 4 and at the third-from-last line leave the module time to
-			// settle. Line 328 overrides this to 350 before the next tick.
+			// settle. After the reply, the interval is set to 350 before the next tick.
 			if (batchFileLine == nrOfBatchFileLines - 3 || batchFileLine == 4)
 			{
 				timerProgress.Interval = 2000;
