@@ -13,11 +13,11 @@ namespace MTCFlashUpload
 	{
 		public struct ParameterForThread
 		{
-			public char a;
+			public char status;
 
 			public int b;
 
-			public string c;
+			public string reply;
 
 			public Label lB;
 		}
@@ -270,7 +270,7 @@ namespace MTCFlashUpload
 			// characters is an error too. Only data lines between index 8 and end-11 are checked.
 			if ((array.Length < 5 || array[4] != '0') && batchFileLine > 7 && batchFileLine < nrOfBatchFileLines - 10)
 			{
-				pft.a = 'e';
+				pft.status = 'e';
 				timerProgress.Enabled = false;
 				string text = "Error ocured in line ";
 				text += batchFileLines[batchFileLine].Remove(10);
@@ -364,7 +364,7 @@ namespace MTCFlashUpload
 						strtmp = Go.ReadSync();
 						Thread.Sleep(90);
 						char[] array = strtmp.ToCharArray();
-						pft.c = strtmp;
+						pft.reply = strtmp;
 						if (array[4] != '0' && i > 6 && i < nrOfBatchFileLines - 10)
 						{
 							string text = "Error ocured in line ";
