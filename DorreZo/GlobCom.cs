@@ -16,8 +16,6 @@ namespace DorreZo
 		
 		private IntPtr _DeviceNotificationHandle;
 		
-		private delegate void MarshalToString(string textToAdd);
-		
 		Timer timerTimeout;
 		
 		System.Threading.WaitHandle[] waithandleTT = new System.Threading.WaitHandle[3];
